@@ -1,0 +1,366 @@
+/*
+ * Stand-in for Windows, for running the programs under Mono on Linux. Not part of the product.
+ *
+ * 1. user32: a desktop with one top-level window that has no child controls, so window searches
+ *    find no button and callers keep polling until the installer they started has exited.
+ * 2. kernel32: GetPrivateProfileString / WritePrivateProfileString on real INI files.
+ * 3. Windows paths (loaded with LD_PRELOAD): every path that reaches the file system calls below
+ *    has '\' turned into '/'. A drive path "X:\..." (also after a prefix that Mono's GetFullPath
+ *    put before it) is placed under $KD_DRIVES/x/. mkdir of such a path makes every missing
+ *    folder, as Windows' CreateDirectory does for the .NET callers.
+ */
+#define _GNU_SOURCE
+#include <ctype.h>
+#include <dirent.h>
+#include <dlfcn.h>
+#include <errno.h>
+#include <fcntl.h>
+#include <limits.h>
+#include <stdarg.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <sys/statfs.h>
+#include <sys/statvfs.h>
+#include <sys/time.h>
+#include <sys/types.h>
+#include <unistd.h>
+#include <utime.h>
+
+/* ---------- Windows paths ---------- */
+
+/* Returns path itself when it has no '\', else a mapped copy in buf. */
+static const char *map_path(const char *path, char *buf, size_t size)
+{
+    if (path == NULL || strchr(path, '\\') == NULL)
+        return path;
+    char tmp[PATH_MAX];
+    snprintf(tmp, sizeof tmp, "%s", path);
+    for (char *p = tmp; *p; p++)
+        if (*p == '\\')
+            *p = '/';
+    const char *drives = getenv("KD_DRIVES");
+    for (size_t i = 0; drives && tmp[i]; i++) {
+        if ((i == 0 || tmp[i - 1] == '/') && isalpha((unsigned char)tmp[i]) && tmp[i + 1] == ':' && tmp[i + 2] == '/') {
+            snprintf(buf, size, "%s/%c%s", drives, tolower((unsigned char)tmp[i]), tmp + i + 2);
+            return buf;
+        }
+    }
+    snprintf(buf, size, "%s", tmp);
+    return buf;
+}
+
+#define REAL(ret, name, ...) \
+    static ret (*real_##name)(__VA_ARGS__); \
+    if (!real_##name) real_##name = (ret (*)(__VA_ARGS__))dlsym(RTLD_NEXT, #name)
+
+#define MAPPED(var) char var##_buf[PATH_MAX]; var = map_path(var, var##_buf, sizeof var##_buf)
+
+static int mkdir_all(const char *path, mode_t mode)
+{
+    REAL(int, mkdir, const char *, mode_t);
+    char tmp[PATH_MAX];
+    snprintf(tmp, sizeof tmp, "%s", path);
+    for (char *p = tmp + 1; *p; p++) {
+        if (*p == '/') {
+            *p = '\0';
+            if (real_mkdir(tmp, mode) != 0 && errno != EEXIST)
+                return -1;
+            *p = '/';
+        }
+    }
+    return real_mkdir(tmp, mode);
+}
+
+int mkdir(const char *path, mode_t mode)
+{
+    REAL(int, mkdir, const char *, mode_t);
+    if (strchr(path, '\\')) {
+        MAPPED(path);
+        return mkdir_all(path, mode);
+    }
+    return real_mkdir(path, mode);
+}
+
+int open(const char *path, int flags, ...)
+{
+    REAL(int, open, const char *, int, ...);
+    mode_t mode = 0;
+    if (flags & (O_CREAT | O_TMPFILE)) {
+        va_list ap;
+        va_start(ap, flags);
+        mode = va_arg(ap, mode_t);
+        va_end(ap);
+    }
+    MAPPED(path);
+    return real_open(path, flags, mode);
+}
+
+int open64(const char *path, int flags, ...)
+{
+    REAL(int, open64, const char *, int, ...);
+    mode_t mode = 0;
+    if (flags & (O_CREAT | O_TMPFILE)) {
+        va_list ap;
+        va_start(ap, flags);
+        mode = va_arg(ap, mode_t);
+        va_end(ap);
+    }
+    MAPPED(path);
+    return real_open64(path, flags, mode);
+}
+
+FILE *fopen(const char *path, const char *how)
+{
+    REAL(FILE *, fopen, const char *, const char *);
+    MAPPED(path);
+    return real_fopen(path, how);
+}
+
+int stat(const char *path, struct stat *st)
+{
+    REAL(int, stat, const char *, struct stat *);
+    MAPPED(path);
+    return real_stat(path, st);
+}
+
+int lstat(const char *path, struct stat *st)
+{
+    REAL(int, lstat, const char *, struct stat *);
+    MAPPED(path);
+    return real_lstat(path, st);
+}
+
+int access(const char *path, int how)
+{
+    REAL(int, access, const char *, int);
+    MAPPED(path);
+    return real_access(path, how);
+}
+
+DIR *opendir(const char *path)
+{
+    REAL(DIR *, opendir, const char *);
+    MAPPED(path);
+    return real_opendir(path);
+}
+
+int unlink(const char *path)
+{
+    REAL(int, unlink, const char *);
+    MAPPED(path);
+    return real_unlink(path);
+}
+
+int rmdir(const char *path)
+{
+    REAL(int, rmdir, const char *);
+    MAPPED(path);
+    return real_rmdir(path);
+}
+
+int rename(const char *from, const char *to)
+{
+    REAL(int, rename, const char *, const char *);
+    MAPPED(from);
+    MAPPED(to);
+    return real_rename(from, to);
+}
+
+int link(const char *from, const char *to)
+{
+    REAL(int, link, const char *, const char *);
+    MAPPED(from);
+    MAPPED(to);
+    return real_link(from, to);
+}
+
+int symlink(const char *from, const char *to)
+{
+    REAL(int, symlink, const char *, const char *);
+    MAPPED(from);
+    MAPPED(to);
+    return real_symlink(from, to);
+}
+
+int chdir(const char *path)
+{
+    REAL(int, chdir, const char *);
+    MAPPED(path);
+    return real_chdir(path);
+}
+
+int chmod(const char *path, mode_t mode)
+{
+    REAL(int, chmod, const char *, mode_t);
+    MAPPED(path);
+    return real_chmod(path, mode);
+}
+
+ssize_t readlink(const char *path, char *out, size_t size)
+{
+    REAL(ssize_t, readlink, const char *, char *, size_t);
+    MAPPED(path);
+    return real_readlink(path, out, size);
+}
+
+char *realpath(const char *path, char *resolved)
+{
+    REAL(char *, realpath, const char *, char *);
+    MAPPED(path);
+    return real_realpath(path, resolved);
+}
+
+int utime(const char *path, const struct utimbuf *times)
+{
+    REAL(int, utime, const char *, const struct utimbuf *);
+    MAPPED(path);
+    return real_utime(path, times);
+}
+
+int utimes(const char *path, const struct timeval times[2])
+{
+    REAL(int, utimes, const char *, const struct timeval *);
+    MAPPED(path);
+    return real_utimes(path, times);
+}
+
+int statfs(const char *path, struct statfs *buf)
+{
+    REAL(int, statfs, const char *, struct statfs *);
+    MAPPED(path);
+    return real_statfs(path, buf);
+}
+
+int statvfs(const char *path, struct statvfs *buf)
+{
+    REAL(int, statvfs, const char *, struct statvfs *);
+    MAPPED(path);
+    return real_statvfs(path, buf);
+}
+
+/* ---------- user32 ---------- */
+
+#define DESKTOP_WINDOW ((void *)1)
+
+int SetForegroundWindow(void *hwnd) { return hwnd != NULL; }
+void *FindWindow(const void *cls, const void *title) { return NULL; }
+void *FindWindowEx(void *parent, void *after, const void *cls, const void *title) { return NULL; }
+int SendMessage(void *hwnd, int msg, void *wparam, const void *lparam) { return 0; }
+void *GetTopWindow(void *hwnd) { return hwnd == NULL ? DESKTOP_WINDOW : NULL; }
+void *GetWindow(void *hwnd, int cmd) { return NULL; }
+void *GetForegroundWindow(void) { return DESKTOP_WINDOW; }
+
+int GetWindowThreadProcessId(void *hwnd, int *pid)
+{
+    if (pid)
+        *pid = hwnd == DESKTOP_WINDOW ? (int)getpid() : 0;
+    return hwnd == DESKTOP_WINDOW;
+}
+
+/* ---------- kernel32 profile (INI) functions ---------- */
+
+static int is_section(const char *line, const char *section)
+{
+    size_t n = strlen(section);
+    while (*line == ' ' || *line == '\t')
+        line++;
+    return line[0] == '[' && strncasecmp(line + 1, section, n) == 0 && line[n + 1] == ']';
+}
+
+/* Key name of "key=value" into out; returns pointer to the value or NULL. */
+static const char *key_of(const char *line, char *out, size_t size)
+{
+    const char *eq = strchr(line, '=');
+    if (!eq || line[0] == '[')
+        return NULL;
+    size_t n = (size_t)(eq - line);
+    while (n && (line[n - 1] == ' ' || line[n - 1] == '\t'))
+        n--;
+    snprintf(out, size, "%.*s", (int)n, line);
+    return eq + 1;
+}
+
+static void chomp(char *s)
+{
+    size_t n = strlen(s);
+    while (n && (s[n - 1] == '\n' || s[n - 1] == '\r'))
+        s[--n] = '\0';
+}
+
+long GetPrivateProfileString(const char *section, const char *key, const char *def, char *ret, int size, const char *file)
+{
+    char buf[PATH_MAX], line[4096], name[1024], value[4096];
+    const char *found = NULL;
+    FILE *f = fopen(map_path(file, buf, sizeof buf), "r");
+    int in = 0;
+    while (f && !found && fgets(line, sizeof line, f)) {
+        chomp(line);
+        if (line[0] == '[')
+            in = is_section(line, section);
+        else if (in && (found = key_of(line, name, sizeof name)) && strcasecmp(name, key) != 0)
+            found = NULL;
+    }
+    snprintf(value, sizeof value, "%s", found ? found : def ? def : "");
+    if (f)
+        fclose(f);
+    if (size <= 0)
+        return 0;
+    snprintf(ret, (size_t)size, "%s", value);
+    return (long)strlen(ret);
+}
+
+long WritePrivateProfileString(const char *section, const char *key, const char *val, const char *file)
+{
+    char buf[PATH_MAX], line[4096], name[1024];
+    const char *path = map_path(file, buf, sizeof buf);
+    size_t cap = 1 << 16, len = 0;
+    char *out = malloc(cap);
+    int in = 0, found_section = 0, done = 0;
+    FILE *f = fopen(path, "r");
+    out[0] = '\0';
+#define APPEND(...) do { int n = snprintf(NULL, 0, __VA_ARGS__); \
+        if (len + n + 1 > cap) out = realloc(out, cap = (len + n + 1) * 2); \
+        snprintf(out + len, cap - len, __VA_ARGS__); len += n; } while (0)
+    while (f && fgets(line, sizeof line, f)) {
+        chomp(line);
+        if (line[0] == '[') {
+            if (in && !done && key && val) {
+                APPEND("%s=%s\r\n", key, val);
+                done = 1;
+            }
+            in = is_section(line, section);
+            found_section |= in;
+            if (in && !key)
+                continue;
+        } else if (in) {
+            if (!key)
+                continue;
+            if (key_of(line, name, sizeof name) && strcasecmp(name, key) == 0) {
+                if (val && !done)
+                    APPEND("%s=%s\r\n", key, val);
+                done = 1;
+                continue;
+            }
+        }
+        APPEND("%s\r\n", line);
+    }
+    if (f)
+        fclose(f);
+    if (!done && key && val) {
+        if (!found_section)
+            APPEND("[%s]\r\n", section);
+        APPEND("%s=%s\r\n", key, val);
+    }
+#undef APPEND
+    f = fopen(path, "w");
+    if (!f) {
+        free(out);
+        return 0;
+    }
+    fputs(out, f);
+    fclose(f);
+    free(out);
+    return 1;
+}

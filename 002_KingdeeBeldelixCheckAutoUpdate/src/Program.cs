@@ -42,7 +42,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                         LogHandler.Log(string.Format("Kingdee.Beldelix.CheckAutoUpdate: {0}", consoleToken));
 
                         // 获取发布文件参数
-                        resultFlag = handle.CheckAutoUpdateClient(autoUpdate);
+                        resultFlag = consoleToken == "server" ? handle.CheckAutoUpdateServer() : handle.CheckAutoUpdateClient(autoUpdate);
 
                         // The check result becomes the exit code whether or not the updater
                         // starts.

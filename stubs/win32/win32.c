@@ -6,8 +6,9 @@
  * 2. kernel32: GetPrivateProfileString / WritePrivateProfileString on real INI files.
  * 3. Windows paths (loaded with LD_PRELOAD): every path that reaches the file system calls below
  *    has '\' turned into '/'. A drive path "X:\..." (also after a prefix that Mono's GetFullPath
- *    put before it) is placed under $KD_DRIVES/x/. mkdir of such a path makes every missing
- *    folder, as Windows' CreateDirectory does for the .NET callers.
+ *    put before it) is placed under $KD_DRIVES/x/, and so is "/Program Files...", which is what
+ *    Mono's process start leaves of "C:\Program Files...". mkdir of such a path makes every
+ *    missing folder, as Windows' CreateDirectory does for the .NET callers.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -30,9 +31,15 @@
 
 /* ---------- Windows paths ---------- */
 
-/* Returns path itself when it has no '\', else a mapped copy in buf. */
+/* Returns path itself when it has no '\' (and is not a Windows folder that Mono's process start
+ * left without its drive letter, "/Program Files..."), else a mapped copy in buf. */
 static const char *map_path(const char *path, char *buf, size_t size)
 {
+    const char *drives = getenv("KD_DRIVES");
+    if (path != NULL && drives && strncmp(path, "/Program Files", 14) == 0) {
+        snprintf(buf, size, "%s/c%s", drives, path);
+        path = buf;
+    }
     if (path == NULL || strchr(path, '\\') == NULL)
         return path;
     char tmp[PATH_MAX];
@@ -40,7 +47,6 @@ static const char *map_path(const char *path, char *buf, size_t size)
     for (char *p = tmp; *p; p++)
         if (*p == '\\')
             *p = '/';
-    const char *drives = getenv("KD_DRIVES");
     for (size_t i = 0; drives && tmp[i]; i++) {
         if ((i == 0 || tmp[i - 1] == '/') && isalpha((unsigned char)tmp[i]) && tmp[i + 1] == ':' && tmp[i + 2] == '/') {
             snprintf(buf, size, "%s/%c%s", drives, tolower((unsigned char)tmp[i]), tmp + i + 2);

@@ -149,6 +149,15 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
             {
                 case "server":
                     versionList = getUpdateListObj.CheckServerUpdate(param);
+                    // The listed versions become the rows that LiveUpdateForm installs, in list order.
+                    patchFileDS = new DataSet();
+                    DataTable patchTable = patchFileDS.Tables.Add("PatchFile");
+                    patchTable.Columns.Add("FPatchName");
+                    patchTable.Columns.Add("FCreateTime");
+                    foreach (VersionInfo info in versionList ?? new List<VersionInfo>())
+                    {
+                        patchTable.Rows.Add(info.fver, info.fverTime);
+                    }
                     break;
                 case "client":
                     versionList = GetClientPatchFilePath(param);
@@ -200,8 +209,8 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         public DataSet GetPatchByName(string sPatchList)
         {
             PatchDataBaseHandler patchDBHandler = new PatchDataBaseHandler();
-            // This uses connString as given, without switching the catalog to PatchFileServer.
-            return patchDBHandler.GetPatchFile(currentClientVer, connString, ServicePack, sPatchList);
+            // The prerequisites are in the PatchFileServer catalog, as GetClientPatchFilePath reads them.
+            return patchDBHandler.GetPatchFile(currentClientVer, GetPatchFileServerConnString(connString), ServicePack, sPatchList);
         }
 
         /// <summary>

@@ -308,6 +308,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                             {
                                 DataSet zDs = checkCommon.GetPatchByName(sPatchName);
                                 InsatllPatchExe(zDs.Tables[0]);
+                                fileName = patchName;
                             }
                         }
 
@@ -619,7 +620,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         {
             if (command.Equals("server", StringComparison.OrdinalIgnoreCase))
             {
-                return DownloadFileServer();
+                return DownloadFileServer(dr);
             }
             else if (command.Equals("client", StringComparison.OrdinalIgnoreCase))
             {
@@ -690,26 +691,23 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         /// </summary>
         /// <returns></returns>
 
-        private bool DownloadFileServer()
+        private bool DownloadFileServer(DataRow dr)
         {
             try
             {
-                int i = 0;
-                int listLength = versionList.Count;
-                bool flag = false;
-                if (listLength > 0)
+                VersionInfo info = versionList.Find(o => o.fver == Convert.ToString(dr["FPatchName"]));
+                if (info == null)
                 {
-                    flag = true;
-                    foreach (var info in versionList)
-                    {
-                        DownloadHandler client = new DownloadHandler(downloadPath);
-                        client.OnDelegate = client_DownloadProgressChanged;
-                        fileName = info.fver;
-                        WriteString(string.Format("当前下载补丁包[{0}/{1}]：{2}", ++i, listLength, fileName));
-                        flag = flag && client.DownloadFile(info.furl, fileName);
-                    }
+                    return false;
                 }
-                return flag;
+                fileName = info.fver;
+                //下载到补丁自己的目录，InsatllPatchExe在那里解压
+                string drDownloadPath = Path.Combine(downloadPath, fileName);
+                Directory.CreateDirectory(drDownloadPath);
+                DownloadHandler client = new DownloadHandler(drDownloadPath + "\\");
+                client.OnDelegate = client_DownloadProgressChanged;
+                WriteString(string.Format("当前下载补丁包[{0}/{1}]：{2}", versionList.IndexOf(info) + 1, versionList.Count, fileName));
+                return client.DownloadFile(info.furl, fileName);
             }
             catch (Exception ex)
             {

@@ -86,6 +86,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         {
             DateTime dt;
             string strSql = string.Empty;
+            SqlParameter[] prams = null;
             // An unparsable version becomes "1900-01-01", so every patch created after that date
             // qualifies. A parsable value is embedded as the original string, not as dt.
             if (!DateTime.TryParse(patchVer, out dt))
@@ -98,8 +99,16 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
             // by creation time, oldest first.
             if (patchList.Length > 0)
             {
-                string escapedPatchList = patchList.Replace("'", "''");
-                strSql = String.Format(@"SELECT * FROM PatchFile with(nolock) WHERE FPatchName in '{0}' AND FPatchVersion='{1}' AND FPatchType = 0 ORDER BY FPatchVersion desc", escapedPatchList, safeServicePack);
+                // The list is comma-separated with a leading comma (",PT1,PT2"); each name is a parameter.
+                string[] names = patchList.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] paramNames = new string[names.Length];
+                prams = new SqlParameter[names.Length];
+                for (int i = 0; i < names.Length; i++)
+                {
+                    paramNames[i] = "@FPatchName" + i;
+                    prams[i] = new SqlParameter(paramNames[i], SqlDbType.NVarChar) { Value = names[i].Trim() };
+                }
+                strSql = String.Format(@"SELECT * FROM PatchFile with(nolock) WHERE FPatchName in ({0}) AND FPatchVersion='{1}' AND FPatchType = 0 ORDER BY FPatchVersion desc", string.Join(",", paramNames), safeServicePack);
             }
             else
             {
@@ -107,7 +116,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
             }
             using (DataBaseHelper dataBaseHelper = new DataBaseHelper(connStr))
             {
-                return dataBaseHelper.ExecuteCommandReturn(strSql, null, "PatchFile");
+                return dataBaseHelper.ExecuteCommandReturn(strSql, prams, "PatchFile");
             }
         }
 

@@ -1,6 +1,9 @@
 // Stand-in for WinRAR.exe, which the programs run to unpack patch archives. Not part of the product.
 // Takes "x [switches] <archive> <folder> [switches]" and extracts a zip archive into the folder,
 // overwriting existing files. Exit code 0 on success, 2 on an error.
+// Under Mono, Environment.GetFolderPath(CommonProgramFiles) is empty, so part 003's patch paths
+// are relative to the Common Files folder that the start script runs it in (KD_COMMONFILES),
+// while its callers start this program in the patch folder: relative paths are taken from there.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +25,11 @@ public static class WinRAR
         {
             Console.Error.WriteLine("usage: WinRAR x [switches] <archive> <folder>");
             return 2;
+        }
+        string commonFiles = Environment.GetEnvironmentVariable("KD_COMMONFILES");
+        for (int i = 1; i < names.Count && !string.IsNullOrEmpty(commonFiles); i++)
+        {
+            names[i] = Path.Combine(commonFiles, names[i]);
         }
         try
         {

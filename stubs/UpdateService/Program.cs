@@ -85,7 +85,7 @@ namespace UpdateServiceStandIn
             fields.TryGetValue("method", out method);
             fields.TryGetValue("ver", out ver);
             string methodFolder = Path.Combine(folder, method ?? "");
-            if (string.IsNullOrEmpty(method) || method.IndexOfAny(new[] { '/', '\\', '.' }) >= 0 || !Directory.Exists(methodFolder))
+            if (string.IsNullOrEmpty(method) || method.IndexOfAny(new[] { '/', '\\' }) >= 0 || method.StartsWith(".") || !Directory.Exists(methodFolder))
             {
                 return JsonSerializer.Serialize(new { app_get_vers_response = new { code = "40001", msg = "unknown method: " + method } });
             }

@@ -103,20 +103,6 @@ int open(const char *path, int flags, ...)
     return real_open(path, flags, mode);
 }
 
-int open64(const char *path, int flags, ...)
-{
-    REAL(int, open64, const char *, int, ...);
-    mode_t mode = 0;
-    if (flags & (O_CREAT | O_TMPFILE)) {
-        va_list ap;
-        va_start(ap, flags);
-        mode = va_arg(ap, mode_t);
-        va_end(ap);
-    }
-    MAPPED(path);
-    return real_open64(path, flags, mode);
-}
-
 FILE *fopen(const char *path, const char *how)
 {
     REAL(FILE *, fopen, const char *, const char *);

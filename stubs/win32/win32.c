@@ -103,134 +103,31 @@ int open(const char *path, int flags, ...)
     return real_open(path, flags, mode);
 }
 
-FILE *fopen(const char *path, const char *how)
-{
-    REAL(FILE *, fopen, const char *, const char *);
-    MAPPED(path);
-    return real_fopen(path, how);
-}
+/* Each of these maps its path arguments and calls the real function. */
+#define WRAP1(ret, name, types, params, args) \
+    ret name params { REAL(ret, name, UNPAREN types); MAPPED(path); return real_##name args; }
+#define WRAP2(name) \
+    int name(const char *from, const char *to) { REAL(int, name, const char *, const char *); MAPPED(from); MAPPED(to); return real_##name(from, to); }
+#define UNPAREN(...) __VA_ARGS__
 
-int stat(const char *path, struct stat *st)
-{
-    REAL(int, stat, const char *, struct stat *);
-    MAPPED(path);
-    return real_stat(path, st);
-}
-
-int lstat(const char *path, struct stat *st)
-{
-    REAL(int, lstat, const char *, struct stat *);
-    MAPPED(path);
-    return real_lstat(path, st);
-}
-
-int access(const char *path, int how)
-{
-    REAL(int, access, const char *, int);
-    MAPPED(path);
-    return real_access(path, how);
-}
-
-DIR *opendir(const char *path)
-{
-    REAL(DIR *, opendir, const char *);
-    MAPPED(path);
-    return real_opendir(path);
-}
-
-int unlink(const char *path)
-{
-    REAL(int, unlink, const char *);
-    MAPPED(path);
-    return real_unlink(path);
-}
-
-int rmdir(const char *path)
-{
-    REAL(int, rmdir, const char *);
-    MAPPED(path);
-    return real_rmdir(path);
-}
-
-int rename(const char *from, const char *to)
-{
-    REAL(int, rename, const char *, const char *);
-    MAPPED(from);
-    MAPPED(to);
-    return real_rename(from, to);
-}
-
-int link(const char *from, const char *to)
-{
-    REAL(int, link, const char *, const char *);
-    MAPPED(from);
-    MAPPED(to);
-    return real_link(from, to);
-}
-
-int symlink(const char *from, const char *to)
-{
-    REAL(int, symlink, const char *, const char *);
-    MAPPED(from);
-    MAPPED(to);
-    return real_symlink(from, to);
-}
-
-int chdir(const char *path)
-{
-    REAL(int, chdir, const char *);
-    MAPPED(path);
-    return real_chdir(path);
-}
-
-int chmod(const char *path, mode_t mode)
-{
-    REAL(int, chmod, const char *, mode_t);
-    MAPPED(path);
-    return real_chmod(path, mode);
-}
-
-ssize_t readlink(const char *path, char *out, size_t size)
-{
-    REAL(ssize_t, readlink, const char *, char *, size_t);
-    MAPPED(path);
-    return real_readlink(path, out, size);
-}
-
-char *realpath(const char *path, char *resolved)
-{
-    REAL(char *, realpath, const char *, char *);
-    MAPPED(path);
-    return real_realpath(path, resolved);
-}
-
-int utime(const char *path, const struct utimbuf *times)
-{
-    REAL(int, utime, const char *, const struct utimbuf *);
-    MAPPED(path);
-    return real_utime(path, times);
-}
-
-int utimes(const char *path, const struct timeval times[2])
-{
-    REAL(int, utimes, const char *, const struct timeval *);
-    MAPPED(path);
-    return real_utimes(path, times);
-}
-
-int statfs(const char *path, struct statfs *buf)
-{
-    REAL(int, statfs, const char *, struct statfs *);
-    MAPPED(path);
-    return real_statfs(path, buf);
-}
-
-int statvfs(const char *path, struct statvfs *buf)
-{
-    REAL(int, statvfs, const char *, struct statvfs *);
-    MAPPED(path);
-    return real_statvfs(path, buf);
-}
+WRAP1(FILE *, fopen, (const char *, const char *), (const char *path, const char *how), (path, how))
+WRAP1(int, stat, (const char *, struct stat *), (const char *path, struct stat *st), (path, st))
+WRAP1(int, lstat, (const char *, struct stat *), (const char *path, struct stat *st), (path, st))
+WRAP1(int, access, (const char *, int), (const char *path, int how), (path, how))
+WRAP1(DIR *, opendir, (const char *), (const char *path), (path))
+WRAP1(int, unlink, (const char *), (const char *path), (path))
+WRAP1(int, rmdir, (const char *), (const char *path), (path))
+WRAP1(int, chdir, (const char *), (const char *path), (path))
+WRAP1(int, chmod, (const char *, mode_t), (const char *path, mode_t mode), (path, mode))
+WRAP1(ssize_t, readlink, (const char *, char *, size_t), (const char *path, char *out, size_t size), (path, out, size))
+WRAP1(char *, realpath, (const char *, char *), (const char *path, char *resolved), (path, resolved))
+WRAP1(int, utime, (const char *, const struct utimbuf *), (const char *path, const struct utimbuf *times), (path, times))
+WRAP1(int, utimes, (const char *, const struct timeval *), (const char *path, const struct timeval times[2]), (path, times))
+WRAP1(int, statfs, (const char *, struct statfs *), (const char *path, struct statfs *buf), (path, buf))
+WRAP1(int, statvfs, (const char *, struct statvfs *), (const char *path, struct statvfs *buf), (path, buf))
+WRAP2(rename)
+WRAP2(link)
+WRAP2(symlink)
 
 /* ---------- user32 ---------- */
 

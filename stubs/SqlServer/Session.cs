@@ -13,7 +13,7 @@ namespace SqlServerStandIn
     public class Session
     {
         const byte Batch = 0x01, Rpc = 0x03, Reply = 0x04, Attention = 0x06, Login7 = 0x10, Sspi = 0x11, PreLogin = 0x12;
-        const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
+        const ushort DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
         const int PacketSize = 4096;
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);

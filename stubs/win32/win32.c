@@ -180,7 +180,7 @@ static void chomp(char *s)
 
 long GetPrivateProfileString(const char *section, const char *key, const char *def, char *ret, int size, const char *file)
 {
-    char buf[PATH_MAX], line[4096], name[1024], value[4096];
+    char buf[PATH_MAX], line[4096], name[1024];
     const char *found = NULL;
     FILE *f = fopen(map_path(file, buf, sizeof buf), "r");
     int in = 0;
@@ -191,65 +191,54 @@ long GetPrivateProfileString(const char *section, const char *key, const char *d
         else if (in && (found = key_of(line, name, sizeof name)) && strcasecmp(name, key) != 0)
             found = NULL;
     }
-    snprintf(value, sizeof value, "%s", found ? found : def ? def : "");
     if (f)
         fclose(f);
     if (size <= 0)
         return 0;
-    snprintf(ret, (size_t)size, "%s", value);
+    snprintf(ret, (size_t)size, "%s", found ? found : def ? def : "");
     return (long)strlen(ret);
 }
 
+/* Sets key=val in the section, adding the key or the section where missing. */
 long WritePrivateProfileString(const char *section, const char *key, const char *val, const char *file)
 {
     char buf[PATH_MAX], line[4096], name[1024];
     const char *path = map_path(file, buf, sizeof buf);
-    size_t cap = 1 << 16, len = 0;
-    char *out = malloc(cap);
+    char *text;
+    size_t len;
+    FILE *out = open_memstream(&text, &len);
     int in = 0, found_section = 0, done = 0;
     FILE *f = fopen(path, "r");
-    out[0] = '\0';
-#define APPEND(...) do { int n = snprintf(NULL, 0, __VA_ARGS__); \
-        if (len + n + 1 > cap) out = realloc(out, cap = (len + n + 1) * 2); \
-        snprintf(out + len, cap - len, __VA_ARGS__); len += n; } while (0)
     while (f && fgets(line, sizeof line, f)) {
         chomp(line);
         if (line[0] == '[') {
-            if (in && !done && key && val) {
-                APPEND("%s=%s\r\n", key, val);
+            if (in && !done) {
+                fprintf(out, "%s=%s\r\n", key, val);
                 done = 1;
             }
             in = is_section(line, section);
             found_section |= in;
-            if (in && !key)
-                continue;
-        } else if (in) {
-            if (!key)
-                continue;
-            if (key_of(line, name, sizeof name) && strcasecmp(name, key) == 0) {
-                if (val && !done)
-                    APPEND("%s=%s\r\n", key, val);
-                done = 1;
-                continue;
-            }
+        } else if (in && key_of(line, name, sizeof name) && strcasecmp(name, key) == 0) {
+            if (!done)
+                fprintf(out, "%s=%s\r\n", key, val);
+            done = 1;
+            continue;
         }
-        APPEND("%s\r\n", line);
+        fprintf(out, "%s\r\n", line);
     }
     if (f)
         fclose(f);
-    if (!done && key && val) {
+    if (!done) {
         if (!found_section)
-            APPEND("[%s]\r\n", section);
-        APPEND("%s=%s\r\n", key, val);
+            fprintf(out, "[%s]\r\n", section);
+        fprintf(out, "%s=%s\r\n", key, val);
     }
-#undef APPEND
-    f = fopen(path, "w");
-    if (!f) {
-        free(out);
-        return 0;
+    fclose(out);
+    int written = (f = fopen(path, "w")) != NULL;
+    if (written) {
+        fputs(text, f);
+        fclose(f);
     }
-    fputs(out, f);
-    fclose(f);
-    free(out);
-    return 1;
+    free(text);
+    return written;
 }

@@ -136,7 +136,7 @@ namespace Kingdee.Beldelix.Tests
             Assert.Equal(new[] { "End installation PT300002" }, server.History());
             Assert.Equal("self-update 1.0.3", File.ReadAllText(Path.Combine(server.InstallPath, "Updater-1.0.3.txt")));
             Assert.Equal("1.0.3", server.Config("CheckVersion"));
-            Assert.Equal(new[] { "1.0.3|SP1|1" }, server.Rows());
+            Assert.Equal(new[] { "1.0.3|SP1|1", "PT300002|SP1|0" }, server.Rows());
 
             var client = new Installation(server.SqlData);
             client.SetConfig("ServicePack", "SP1");

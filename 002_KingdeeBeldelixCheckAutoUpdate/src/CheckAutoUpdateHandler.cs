@@ -19,6 +19,11 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         private bool isDownloadComplete;
 
         /// <summary>
+        /// 文件下载是否成功
+        /// </summary>
+        private bool isDownloadSuccess;
+
+        /// <summary>
         /// 补丁默认文件夹路径（32位）
         /// </summary>
         private const string patchsPath32 = @"C:\Program Files\Common Files\Kingdee\K3\KDPatchs\";
@@ -35,7 +40,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         {
             get
             {
-                if (IntPtr.Size == 8)
+                if (Environment.Is64BitOperatingSystem)
                 {
                     return patchsPath64;
                 }
@@ -98,6 +103,11 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// <param name="e"></param>
         private void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                LogHandler.Log(e.Error.ToString());
+            }
+            this.isDownloadSuccess = !e.Cancelled && e.Error == null;
             this.isDownloadComplete = true;
         }
 
@@ -127,7 +137,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
 
             webclient.Dispose();
 
-            return this.isDownloadComplete;
+            return this.isDownloadSuccess;
         }
 
         /// <summary>
@@ -147,6 +157,12 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                     string downloadURL = versionList[0].furl;
                     //获取到的包名
                     patchFileName = versionList[0].fver;
+                    //包名只作文件名，补丁路径不出补丁文件夹
+                    if (patchFileName.Trim('.').Length == 0 || patchFileName.IndexOfAny(new char[] { '\\', '/', ':' }) >= 0)
+                    {
+                        LogHandler.Log(string.Format("补丁包名无效：{0}", patchFileName));
+                        return -1;
+                    }
                     string saveFile = string.Format(@"{0}{1}{2}", patchSavePath, patchFileName, ".zip");
                     bool isdd = DownloadFile(downloadURL, saveFile);
                     if (isdd)

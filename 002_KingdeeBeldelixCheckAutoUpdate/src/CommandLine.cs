@@ -42,7 +42,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                             val = tok.TrimStart(eq);
                         }
                     }
-                    ret.ArgPairs.Add(arg, val);
+                    ret.ArgPairs[arg] = val ?? "true";
                 }
                 else if (tok != String.Empty)
                 {

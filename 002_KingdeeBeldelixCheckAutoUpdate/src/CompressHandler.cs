@@ -35,8 +35,8 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                     if (rar != null)
                     {
                         RarPath = rar.GetValue("").ToString();
+                        rar.Close();
                     }
-                    rar.Close();
                     UnZipdir = String.Format(@"x ""{0}"" ""{1}"" -y", TargetFile, fileDir);
                 }
                 else
@@ -58,7 +58,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                 process.Start();
                 //设置无限期等待退出
                 process.WaitForExit();
-                if (process.HasExited)
+                if (process.HasExited && process.ExitCode == 0)
                 {
                     isSuccess = true;
                 }

@@ -86,14 +86,17 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// <returns></returns>
         public static string RegistryGetValue()
         {
-            RegistryKey registry = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
                     Environment.Is64BitOperatingSystem ?
-                    RegistryView.Registry64 : RegistryView.Registry32)
+                    RegistryView.Registry64 : RegistryView.Registry32))
+            using (RegistryKey registry = baseKey
                     .OpenSubKey(Environment.Is64BitOperatingSystem ?
-                    Registry_InstallPath.Replace(@"SOFTWARE\", @"SOFTWARE\Wow6432Node\") : Registry_InstallPath, true);
-            if (registry != null)
+                    Registry_InstallPath.Replace(@"SOFTWARE\", @"SOFTWARE\Wow6432Node\") : Registry_InstallPath))
             {
-                return registry.GetValue("Path").ToString();
+                if (registry != null)
+                {
+                    return registry.GetValue("Path").ToString();
+                }
             }
             return string.Empty;
         }

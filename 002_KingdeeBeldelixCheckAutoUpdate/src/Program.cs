@@ -76,6 +76,8 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                         }
                     }
                 }
+                // Held until here, so the collector does not release the mutex while the check runs.
+                GC.KeepAlive(imutex);
             }
             catch (Exception ex)
             {

@@ -23,8 +23,14 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
 
             byte[] postData = Encoding.UTF8.GetBytes(BuildQuery(parameters));
             Stream reqStream = req.GetRequestStream();
-            reqStream.Write(postData, 0, postData.Length);
-            reqStream.Close();
+            try
+            {
+                reqStream.Write(postData, 0, postData.Length);
+            }
+            finally
+            {
+                reqStream.Close();
+            }
 
             // GetResponse throws WebException for error status codes, so those never reach the
             // charset step.

@@ -369,8 +369,8 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                             }
                             p.Close();	//close掉这个进程
                             //判断进程是否正常终止，如果正常终止则记录下载日志
-                            //读取补丁安装完成后生成的log文件获取最后一个补丁号
-                            HistoryPTList = GetPatchHistoryList(true);
+                            //读取补丁安装完成后生成的log文件中的补丁号
+                            HistoryPTList = GetPatchHistoryList();
                             if (HistoryPTList.Find(o => o.Equals(fileName)) != null)
                             {
                                 flag = true;
@@ -486,7 +486,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                         {
                             if (!bGetLastRow || (bGetLastRow && reader.EndOfStream))
                             {
-                                index = strRow.IndexOf("End installation") + strRow.IndexOf("PT");
+                                index = strRow.IndexOf("PT", strRow.IndexOf("End installation"));
                                 if (index >= 0)
                                 {
                                     numLen = strRow.Length - index;
@@ -543,7 +543,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                 p.Start();
                 p.WaitForExit();
 
-                if (p.HasExited)
+                if (p.HasExited && p.ExitCode == 0)
                 {
                     flag = true;
                 }
@@ -669,7 +669,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                 //创建文件
                 byte[] btPatch;
                 var fileStream = dr["FPatchFile"];
-                if (fileStream == null)
+                if (fileStream == null || fileStream == DBNull.Value)
                 {
                     btPatch = new byte[0];
                 }
@@ -701,6 +701,12 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                     return false;
                 }
                 fileName = info.fver;
+                //包名只作文件名，补丁路径不出补丁文件夹
+                if (fileName.Trim('.').Length == 0 || fileName.IndexOfAny(new char[] { '\\', '/', ':' }) >= 0)
+                {
+                    LogHandler.Log(string.Format("补丁包名无效：{0}", fileName));
+                    return false;
+                }
                 //下载到补丁自己的目录，InsatllPatchExe在那里解压
                 string drDownloadPath = Path.Combine(downloadPath, fileName);
                 Directory.CreateDirectory(drDownloadPath);

@@ -45,6 +45,8 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                         flag = common.ReturnFlag;
                     }
                 }
+                // Held until here, so the collector does not release the mutex while the window is open.
+                GC.KeepAlive(mutex);
             }
             catch (Exception ex)
             {

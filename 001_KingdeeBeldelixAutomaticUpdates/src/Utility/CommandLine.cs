@@ -50,7 +50,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
                         }
                     }
 
-                    result.ArgPairs.Add(name, value);
+                    result.ArgPairs[name] = value;
                 }
                 else if (token != string.Empty)
                 {

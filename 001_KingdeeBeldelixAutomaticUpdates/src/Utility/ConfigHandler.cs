@@ -94,11 +94,12 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         public static string RegistryGetValue()
         {
             RegistryKey hkml = Registry.LocalMachine;
-            RegistryKey software = hkml.OpenSubKey(Environment.Is64BitOperatingSystem ? Registry_InstallPath64 : Registry_InstallPath, true);
-            
-            if (software != null)
+            using (RegistryKey software = hkml.OpenSubKey(Environment.Is64BitOperatingSystem ? Registry_InstallPath64 : Registry_InstallPath))
             {
-                return software.GetValue("Path").ToString();
+                if (software != null)
+                {
+                    return software.GetValue("Path").ToString();
+                }
             }
             return string.Empty;
         }

@@ -69,7 +69,8 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
             {
                 SqlCommand cmd = CreateCommand(procName, prams);
                 cmd.ExecuteNonQuery();
-                return (int)cmd.Parameters["ReturnValue"].Value;
+                // A text command leaves ReturnValue empty; it then counts as success, 1.
+                return (int)(cmd.Parameters["ReturnValue"].Value ?? 1);
             }
             catch (Exception e)
             {

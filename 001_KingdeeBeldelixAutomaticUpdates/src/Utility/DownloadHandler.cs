@@ -12,6 +12,8 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
     {
         private bool isDownloadComplete;
 
+        private bool isDownloadSuccess;
+
         public DownloadProgressChangedDelegateHandler OnDelegate;
 
         private string receivePath = string.Empty;
@@ -65,29 +67,35 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
             }
 
             WebClient myClient = new WebClient();
-            if (async)
+            try
             {
-                //Attach event handler for DownloadProgressChanged event
-                myClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(OnDelegate.Invoke);
-                //Attach event handler for DownloadFileCompleted event
-                myClient.DownloadFileCompleted += new AsyncCompletedEventHandler(client_DownloadFileCompleted);
-                //Start asynchronous file download
-                myClient.DownloadFileAsync(new Uri(downloadAddress), savePath);
-            }
-            else
-            {
-                //Start synchronous file download
-                myClient.DownloadFile(new Uri(downloadAddress), savePath);
-            }
+                if (async)
+                {
+                    //Attach event handler for DownloadProgressChanged event
+                    myClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(OnDelegate.Invoke);
+                    //Attach event handler for DownloadFileCompleted event
+                    myClient.DownloadFileCompleted += new AsyncCompletedEventHandler(client_DownloadFileCompleted);
+                    //Start asynchronous file download
+                    myClient.DownloadFileAsync(new Uri(downloadAddress), savePath);
+                }
+                else
+                {
+                    //Start synchronous file download
+                    myClient.DownloadFile(new Uri(downloadAddress), savePath);
+                }
 
-            //Asynchronous download isStarted, so wait for completion
-            while (!isDownloadComplete)
-            {
-                Thread.Sleep(100);
+                //Asynchronous download isStarted, so wait for completion
+                while (!isDownloadComplete)
+                {
+                    Thread.Sleep(100);
+                }
             }
-            //The event completion event is handled, so dispose of the WebClient object
-            myClient.Dispose();
-            return isDownloadComplete;
+            finally
+            {
+                //The event completion event is handled, so dispose of the WebClient object
+                myClient.Dispose();
+            }
+            return isDownloadSuccess;
         }
 
         /// <summary>
@@ -97,6 +105,11 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         /// <param name="e">AsyncCompletedEventArgs parameters</param>
         private void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                LogHandler.Log(e.Error.Message);
+            }
+            isDownloadSuccess = !e.Cancelled && e.Error == null;
             isDownloadComplete = true;
         }
     }

@@ -19,8 +19,14 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
 
             byte[] postData = Encoding.UTF8.GetBytes(BuildQuery(parameters));
             Stream reqStream = req.GetRequestStream();
-            reqStream.Write(postData, 0, postData.Length);
-            reqStream.Close();
+            try
+            {
+                reqStream.Write(postData, 0, postData.Length);
+            }
+            finally
+            {
+                reqStream.Close();
+            }
 
             HttpWebResponse rsp = (HttpWebResponse)req.GetResponse();
             Encoding encoding = Encoding.UTF8;

@@ -146,9 +146,9 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 //创建command对象
                 SqlCommand cmd = CreateCommand(procName, prams);
                 cmd.ExecuteNonQuery();
-                // ReturnValue is the parameter appended by CreateCommand. Any exception is logged
-                // and gives -1, so -1 can also be a genuine return value.
-                return (int)cmd.Parameters["ReturnValue"].Value;
+                // ReturnValue is the parameter appended by CreateCommand. A text command leaves it
+                // empty, which counts as success, 1. Any exception is logged and gives -1.
+                return (int)(cmd.Parameters["ReturnValue"].Value ?? 1);
 
             }
             catch (Exception ex)
@@ -205,10 +205,12 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 //创建command对象
                 SqlCommand cmd = new SqlCommand(procName, this.connection);
                 SqlDataReader myReader = cmd.ExecuteReader();
+                // The first column of the first row. Convert.ToString yields an empty string for a
+                // DBNull value, and no row gives one too, so an empty result and a failure look the
+                // same to the caller.
+                string value = myReader.Read() ? Convert.ToString(myReader.GetValue(0)) : string.Empty;
                 myReader.Close();
-                // Convert.ToString yields an empty string for a null or DBNull scalar, so an empty
-                // result and a failure look the same to the caller.
-                return Convert.ToString(cmd.ExecuteScalar()); ;
+                return value;
 
             }
             catch (Exception ex)

@@ -150,9 +150,8 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 prc.StartInfo = startinfo;
                 prc.Start();
                 prc.WaitForExit();
-                // After WaitForExit this is always true, so the result is true whenever the
-                // archive exists and WinRAR ran, whatever its exit code.
-                if (prc.HasExited)
+                // The result is true only when WinRAR ran and exited with code 0.
+                if (prc.HasExited && prc.ExitCode == 0)
                 {
                     result = true;
                 }
@@ -249,7 +248,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             // before those of its subdirectories. Example: temp "" with C:\p\a.dll and
             // C:\p\s\b.dll gives "C:\p\a.dll;C:\p\s\b.dll;".
             string strtemp = temp;
-            if (directory.Exists || pattern.Trim() != string.Empty)
+            if (directory.Exists && pattern.Trim() != string.Empty)
             {
                 FileInfo[] fileinfo = directory.GetFiles(pattern);
                 System.IO.FileInfo tempfileinfo;
@@ -474,15 +473,17 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 {
                     subKey = Registry_InstallPath.Replace("SOFTWARE\\", "SOFTWARE\\Wow6432Node\\");
                 }
-                // Opened for writing, so even reading needs write access to the key; a missing key
-                // gives an empty path and file names built from it become relative.
-                RegistryKey resultKey = reggisterKey.OpenSubKey(subKey, true);
-                if (resultKey != null)
+                // Opened read-only; a missing key gives an empty path and file names built from it
+                // become relative.
+                using (RegistryKey resultKey = reggisterKey.OpenSubKey(subKey))
                 {
-                    return resultKey.GetValue("Path").ToString();
+                    if (resultKey != null)
+                    {
+                        return resultKey.GetValue("Path").ToString();
+                    }
+                    else
+                        return string.Empty;
                 }
-                else
-                    return string.Empty;
             }
         }
 

@@ -374,7 +374,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                         string line = reader.ReadLine().ToString();
                         if (line.IndexOf("End installation") >= 0)
                         {
-                            int start = line.IndexOf("End installation") + line.IndexOf("PT");
+                            int start = line.IndexOf("PT", line.IndexOf("End installation"));
                             if (start >= 0)
                             {
                                 string installed = line.Substring(start, line.Length - start).Trim();
@@ -482,7 +482,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 this.WriteString(exception.ToString());
                 // The exit button starts disabled and is enabled only here, so the user can close
                 // the form after a failure.
-                this.btnCancel.Enabled = true;
+                this.btnCancel.Invoke(new MethodInvoker(() => this.btnCancel.Enabled = true));
             }
         }
         public static string ConfigGetValue(string appKey)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -35,17 +36,20 @@ namespace Kingdee.Beldelix.Tests
             site.AddRow("PT100001", "SP1", 0, Installation.PatchZip("PT100001"), new DateTime(2019, 6, 1, 10, 0, 0));
             site.AddRow("PT100002", "SP1", 0, Installation.PatchZip("PT100002", "PT100001"), Now.AddMinutes(-2));
             site.AddRow("PT100003", "SP2", 0, Installation.PatchZip("PT100003"), Now.AddMinutes(-1));
+            site.AddRow("PT100004", "SP1", 0, Installation.PatchZip("PT100004", "PT100001"), Now.AddSeconds(-30));
+            // An installer may write the end marker after a time stamp.
+            site.AddHistory("2019-06-01 10:00:00 End installation PT100000");
 
             Assert.Equal(0, site.Run("001", "-c", "client", "-p", Installation.AccountDb));
-            Assert.Equal(new[] { "End installation PT100001", "End installation PT100002" }, site.History());
-            Assert.Equal("PT100002", site.Config("CurrentServerVersion"));
+            Assert.Equal(new[] { "2019-06-01 10:00:00 End installation PT100000", "End installation PT100001", "End installation PT100002", "End installation PT100004" }, site.History());
+            Assert.Equal("PT100004", site.Config("CurrentServerVersion"));
             Assert.Contains("[PT100002]", File.ReadAllText(Path.Combine(site.Patches, "PT100002", "Patch.ini")));
             AssertRecent(site.Config("CurrentClientVersion"));
 
             string settings = File.ReadAllText(Path.Combine(site.InstallPath, "Utility", "AutoUpdateConfig.xml"));
             Assert.Equal(0, site.Run("001", "-c", "client", "-p", Installation.AccountDb));
             Assert.Equal(settings, File.ReadAllText(Path.Combine(site.InstallPath, "Utility", "AutoUpdateConfig.xml")));
-            Assert.Equal(2, site.History().Length);
+            Assert.Equal(4, site.History().Length);
         }
 
         [Fact]
@@ -93,6 +97,12 @@ namespace Kingdee.Beldelix.Tests
         public void Part002ServerTakesTheUpdaterUpdateFromTheServiceAndStoresIt()
         {
             var site = new Installation();
+            // A package that does not unpack is neither installed nor stored.
+            site.AddUpdate("kingdee.app.getappupver", "1.0.2", Encoding.UTF8.GetBytes("not a zip"), Now.AddHours(-1));
+            Assert.Equal(0, site.Run("002", "-c", "server", "-p", Installation.AccountDb));
+            Assert.Equal("1.0.0", site.Config("CheckVersion"));
+            Assert.Empty(site.Rows());
+
             byte[] zip = Installation.Zip("Updater-1.0.2.txt", "from the service");
             site.AddUpdate("kingdee.app.getappupver", "1.0.2", zip, Now.AddHours(-1));
 
@@ -115,8 +125,9 @@ namespace Kingdee.Beldelix.Tests
             Assert.Equal("", site.Config("CurrentServerVersion"));
 
             site.SetConfig("ServicePack", "SP1");
+            site.AddHistory("2019-06-01 10:00:00 End installation PT300000");
             Assert.Equal(0, site.Run("003"));
-            Assert.Equal(new[] { "End installation PT300001" }, site.History());
+            Assert.Equal(new[] { "2019-06-01 10:00:00 End installation PT300000", "End installation PT300001" }, site.History());
             Assert.Equal("PT300001", site.Config("CurrentServerVersion"));
             AssertRecent(site.Config("CurrentClientVersion"));
             Assert.Empty(site.Rows());
@@ -125,11 +136,7 @@ namespace Kingdee.Beldelix.Tests
         [Fact]
         public void Part003OnAServerStoresItsSelfUpdateForTheClients()
         {
-            var server = new Installation();
-            server.SetConfig("ServicePack", "SP1");
-            Directory.CreateDirectory(Path.Combine(server.InstallPath, "KDSYSTEM", "KDCOM", "Reference"));
-            File.WriteAllText(Path.Combine(server.InstallPath, "KDSYSTEM", "KDCOM", "KDActMGr.exe"), "");
-            File.WriteAllText(Path.Combine(server.InstallPath, "KDSYSTEM", "KDCOM", "Reference", "KIS.AutoCheckOrders.Server.exe"), "");
+            var server = Server();
             server.BuildPackage("PT300002", "1.0.3");
 
             Assert.Equal(0, server.Run("003"));
@@ -143,6 +150,23 @@ namespace Kingdee.Beldelix.Tests
             client.SetConfig("CurrentClientVersion", "2020-01-01 00:00:00");
             Assert.Equal(1, client.Run("002", "-c", "client", "-p", Installation.AccountDb));
             Assert.Equal("self-update 1.0.3", File.ReadAllText(Path.Combine(client.InstallPath, "Updater-1.0.3.txt")));
+
+            var broken = Server();
+            broken.BuildPackage("PT300003", "1.0.4");
+            File.WriteAllText(Path.Combine(broken.Package, "1.0.4.zip"), "not a zip");
+            Assert.Equal(0, broken.Run("003"));
+            Assert.Equal("1.0.0", broken.Config("CheckVersion"));
+            Assert.Equal(new[] { "PT300003|SP1|0" }, broken.Rows());
+        }
+
+        static Installation Server()
+        {
+            var server = new Installation();
+            server.SetConfig("ServicePack", "SP1");
+            Directory.CreateDirectory(Path.Combine(server.InstallPath, "KDSYSTEM", "KDCOM", "Reference"));
+            File.WriteAllText(Path.Combine(server.InstallPath, "KDSYSTEM", "KDCOM", "KDActMGr.exe"), "");
+            File.WriteAllText(Path.Combine(server.InstallPath, "KDSYSTEM", "KDCOM", "Reference", "KIS.AutoCheckOrders.Server.exe"), "");
+            return server;
         }
     }
 }

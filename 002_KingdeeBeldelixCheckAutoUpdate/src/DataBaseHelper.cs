@@ -116,8 +116,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
             {
                 SqlCommand cmd = CreateCommand(procName, prams);
                 cmd.ExecuteNonQuery();
-                // A text command leaves ReturnValue empty; it then counts as success, 1.
-                return (int)(cmd.Parameters["ReturnValue"].Value ?? 1);
+                return (int)cmd.Parameters["ReturnValue"].Value;
             }
             catch(Exception ex)
             {

@@ -146,9 +146,9 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 //创建command对象
                 SqlCommand cmd = CreateCommand(procName, prams);
                 cmd.ExecuteNonQuery();
-                // ReturnValue is the parameter appended by CreateCommand. A text command leaves it
-                // empty, which counts as success, 1. Any exception is logged and gives -1.
-                return (int)(cmd.Parameters["ReturnValue"].Value ?? 1);
+                // ReturnValue is the parameter appended by CreateCommand. Any exception is logged
+                // and gives -1, so -1 can also be a genuine return value.
+                return (int)cmd.Parameters["ReturnValue"].Value;
 
             }
             catch (Exception ex)

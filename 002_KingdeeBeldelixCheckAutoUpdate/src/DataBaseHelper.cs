@@ -163,7 +163,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
             DataSet ds = new DataSet();
             try
             {
-                this.CreateDataAdaper(procName, prams).Fill(ds, tbName);
+                this.CreateDataAdapter(procName, prams).Fill(ds, tbName);
                 return ds;
             }
             catch (Exception ex)
@@ -212,7 +212,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
             DataSet ds = new DataSet();
             try
             {
-                this.CreateDataAdaperProc(procName, prams).Fill(ds, tbName);
+                this.CreateDataAdapterProc(procName, prams).Fill(ds, tbName);
                 return ds;
             }
             catch (Exception ex)
@@ -231,7 +231,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// <param name="procName">SQL命令文本</param>
         /// <param name="prams">SQL参数集合</param>
         /// <returns></returns>
-        private SqlDataAdapter CreateDataAdaper(string procName, SqlParameter[] prams)
+        private SqlDataAdapter CreateDataAdapter(string procName, SqlParameter[] prams)
         {
             this.Open();
             SqlDataAdapter dataAdapter = new SqlDataAdapter(procName, this.connection);
@@ -249,7 +249,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// <param name="procName">SQL命令文本</param>
         /// <param name="prams">SQL参数集合</param>
         /// <returns></returns>
-        private SqlDataAdapter CreateDataAdaperProc(string procName, SqlParameter[] prams)
+        private SqlDataAdapter CreateDataAdapterProc(string procName, SqlParameter[] prams)
         {
             this.Open();
             SqlDataAdapter dataAdapter = new SqlDataAdapter(procName, this.connection);

@@ -114,7 +114,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// <returns></returns>
         public List<VersionInfo> CheckUpdate()
         {
-            string response = WebUtils.DoAppChceckUp(this.LoadRequestParam(), token, api, serverUrl, appkey, appsrt);
+            string response = WebUtils.DoAppCheckUp(this.LoadRequestParam(), token, api, serverUrl, appkey, appsrt);
 
             ResponseModel result = JsonConvert.DeserializeObject<ResponseModel>(response);
 

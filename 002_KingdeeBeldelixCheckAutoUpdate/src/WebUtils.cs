@@ -178,7 +178,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// <summary>
         /// Adds the gateway fields and a signature to dict, then posts the form to serverUrl.
         /// </summary>
-        public static string DoAppChceckUp(IDictionary<string, string> dict, string token, string methodName, string serverUrl, string appKey, string appSecret)
+        public static string DoAppCheckUp(IDictionary<string, string> dict, string token, string methodName, string serverUrl, string appKey, string appSecret)
         {
             IDictionary<string, string> parameters = new Dictionary<string, string>();
             foreach (var itemDict in dict)

@@ -240,7 +240,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             try
             {
                 //创建dataadapter类
-                SqlDataAdapter dataadapter = CreateDataAdaper(procName, prams);
+                SqlDataAdapter dataadapter = CreateDataAdapter(procName, prams);
                 dataadapter.Fill(dsresult, tbName);
                 return dsresult;
             }
@@ -294,7 +294,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             try
             {
                 //创建dataadapter类
-                SqlDataAdapter dataadapter = this.CreateDataAdaperProc(procName, prams);
+                SqlDataAdapter dataadapter = this.CreateDataAdapterProc(procName, prams);
                 dataadapter.Fill(dsresult, tbName);
                 return dsresult;
             }
@@ -319,7 +319,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         /// <param name="procName">命令（语句或存储过程名称）</param>
         /// <param name="prams">参数</param>
         /// <returns>SqlDataAdapter类型</returns>
-        private SqlDataAdapter CreateDataAdaper(string procName, SqlParameter[] prams)
+        private SqlDataAdapter CreateDataAdapter(string procName, SqlParameter[] prams)
         {
             Open();
             SqlDataAdapter dataadapter = new SqlDataAdapter(procName, this.connection);
@@ -343,7 +343,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         /// <param name="procName">存储过程名称</param>
         /// <param name="prams">参数</param>
         /// <returns>SqlDataAdapter类型</returns>
-        private SqlDataAdapter CreateDataAdaperProc(string procName, SqlParameter[] prams)
+        private SqlDataAdapter CreateDataAdapterProc(string procName, SqlParameter[] prams)
         {
             Open();
             SqlDataAdapter dataadapter = new SqlDataAdapter(procName, this.connection);

@@ -259,11 +259,11 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 }
 
                 DirectoryInfo[] subdirectory = directory.GetDirectories();
-                DirectoryInfo sudirectoryinfo;
+                DirectoryInfo subdirectoryInfo;
                 for (int i = 0; i < subdirectory.Length; i++)
                 {
-                    sudirectoryinfo = subdirectory[i];
-                    strtemp = GetFiles(sudirectoryinfo, pattern, strtemp);
+                    subdirectoryInfo = subdirectory[i];
+                    strtemp = GetFiles(subdirectoryInfo, pattern, strtemp);
                 }
             }
             return strtemp;
@@ -465,7 +465,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         {
             get
             {
-                RegistryKey reggisterKey = Registry.LocalMachine;
+                RegistryKey registryKey = Registry.LocalMachine;
                 string subKey = Registry_InstallPath;
                 // On 64-bit Windows the 32-bit registry view under Wow6432Node is read, where the
                 // product's key is stored.
@@ -475,7 +475,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 }
                 // Opened read-only; a missing key gives an empty path and file names built from it
                 // become relative.
-                using (RegistryKey resultKey = reggisterKey.OpenSubKey(subKey))
+                using (RegistryKey resultKey = registryKey.OpenSubKey(subKey))
                 {
                     if (resultKey != null)
                     {

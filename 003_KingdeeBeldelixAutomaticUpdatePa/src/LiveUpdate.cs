@@ -447,14 +447,14 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             // are stripped first.
             long currentServerVerNo = long.Parse(Regex.Replace(Path.GetExtension(this.currentServerVer), @"\D", "", RegexOptions.IgnoreCase));
             List<string> accountList = this.GetAccountList();
-            List<string> sQLPatchs = Directory.GetDirectories(path).ToList<string>();
+            List<string> sqlPatchs = Directory.GetDirectories(path).ToList<string>();
             // Folders are applied in string order, so names of equal width keep numeric order.
-            sQLPatchs.Sort();
+            sqlPatchs.Sort();
             if ((accountList != null) && (accountList.Count > 0))
             {
                 foreach (string account in accountList)
                 {
-                    this.UpdateSQL(account, currentServerVerNo, sQLPatchs);
+                    this.UpdateSQL(account, currentServerVerNo, sqlPatchs);
                     this.UpdateVerToDBConfig(account, this.patchName);
                 }
                 this.WriteString("服务器端安装补丁完成!");
@@ -505,13 +505,13 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 return helper.ExecuteCommand(cmdText);
             }
         }
-        private void UpdateSQL(string connString, long iCurrentVerNo, List<string> SQLPatchs)
+        private void UpdateSQL(string connString, long iCurrentVerNo, List<string> sqlPatchs)
         {
-            if (SQLPatchs == null)
+            if (sqlPatchs == null)
             {
                 return;
             }
-            foreach (string sqlPatch in SQLPatchs)
+            foreach (string sqlPatch in sqlPatchs)
             {
                 // Every non-digit is stripped from the folder name, so "SQL_12" gives 12.
                 long patchVerNo = long.Parse(Regex.Replace(Path.GetFileName(sqlPatch), @"\D", "", RegexOptions.IgnoreCase));

@@ -190,10 +190,10 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
             {
                 foreach (DataRow dr in patchFileDS.Tables[0].Rows)
                 {
-                    VersionInfo versoinInfo = new VersionInfo();
+                    VersionInfo versionInfo = new VersionInfo();
                     // Only FPatchName is copied; every other column stays in patchFileDS.
-                    versoinInfo.fver = Convert.ToString(dr["FPatchName"]);
-                    versionList.Add(versoinInfo);
+                    versionInfo.fver = Convert.ToString(dr["FPatchName"]);
+                    versionList.Add(versionInfo);
                 }
             }
             return versionList;

@@ -206,7 +206,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
             #endregion
 
             #region 下载文件并运行补丁程序
-            InsatllPatchExe(checkCommon.getPatchFileDS().Tables[0]);
+            InstallPatchExe(checkCommon.getPatchFileDS().Tables[0]);
 
 
             #endregion
@@ -259,7 +259,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
             }
         }
 
-        private void InsatllPatchExe(DataTable dt)
+        private void InstallPatchExe(DataTable dt)
         {
             bool flag = false;
             string patchName = string.Empty;//下载补丁包的名称，去掉.zip
@@ -307,7 +307,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                             if (sPatchName.Trim() != "")
                             {
                                 DataSet zDs = checkCommon.GetPatchByName(sPatchName);
-                                InsatllPatchExe(zDs.Tables[0]);
+                                InstallPatchExe(zDs.Tables[0]);
                                 fileName = patchName;
                             }
                         }
@@ -707,7 +707,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                     LogHandler.Log(string.Format("补丁包名无效：{0}", fileName));
                     return false;
                 }
-                //下载到补丁自己的目录，InsatllPatchExe在那里解压
+                //下载到补丁自己的目录，InstallPatchExe在那里解压
                 string drDownloadPath = Path.Combine(downloadPath, fileName);
                 Directory.CreateDirectory(drDownloadPath);
                 DownloadHandler client = new DownloadHandler(drDownloadPath + "\\");

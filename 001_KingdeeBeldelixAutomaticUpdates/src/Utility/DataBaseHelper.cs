@@ -116,7 +116,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
 
             try
             {
-                SqlDataAdapter adapter = CreateDataAdaper(procName, prams);
+                SqlDataAdapter adapter = CreateDataAdapter(procName, prams);
 
                 adapter.Fill(ds, tbName);
                 return ds;
@@ -170,7 +170,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
 
             try
             {
-                SqlDataAdapter adapter = CreateDataAdaperProc(procName, prams);
+                SqlDataAdapter adapter = CreateDataAdapterProc(procName, prams);
 
                 adapter.Fill(ds, tbName);
                 return ds;
@@ -192,7 +192,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         /// <param name="procName">procName</param>
         /// <param name="prams">prams</param>
         /// <returns>SqlDataAdapter</returns>
-        private SqlDataAdapter CreateDataAdaper(string procName, SqlParameter[] prams)
+        private SqlDataAdapter CreateDataAdapter(string procName, SqlParameter[] prams)
         {
             Open();
             SqlDataAdapter sda = new SqlDataAdapter(procName, connection);
@@ -211,7 +211,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         /// <param name="procName">procName</param>
         /// <param name="prams">prams</param>
         /// <returns>SqlDataAdapter</returns>
-        private SqlDataAdapter CreateDataAdaperProc(string procName, SqlParameter[] prams)
+        private SqlDataAdapter CreateDataAdapterProc(string procName, SqlParameter[] prams)
         {
             Open();
             SqlDataAdapter sda = new SqlDataAdapter(procName, connection);

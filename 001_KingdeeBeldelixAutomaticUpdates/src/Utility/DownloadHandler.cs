@@ -99,7 +99,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         }
 
         /// <summary>
-        /// Event hanlder fires when the asynchronous download operation is completed
+        /// Event handler fires when the asynchronous download operation is completed
         /// </summary>
         /// <param name="sender">The sender method</param>
         /// <param name="e">AsyncCompletedEventArgs parameters</param>

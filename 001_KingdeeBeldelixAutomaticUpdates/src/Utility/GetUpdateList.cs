@@ -25,7 +25,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         public List<VersionInfo> CheckServerUpdate(IDictionary<string, string> param)
         {
 
-            var reqResult = WebUtils.DoAppChceckUp(param, token, serverApi, serverUrl, appkey, appsrt);
+            var reqResult = WebUtils.DoAppCheckUp(param, token, serverApi, serverUrl, appkey, appsrt);
 
             ResponseModel model = JsonConvert.DeserializeObject<ResponseModel>(reqResult);
             if (model != null && model.app_get_vers_response!=null)
@@ -46,7 +46,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         /// <returns></returns>
         public List<VersionInfo> CheckClientUpdate(IDictionary<string, string> param)
         {
-            var reqResult = WebUtils.DoAppChceckUp(param, token, clientApi, serverUrl, appkey, appsrt);
+            var reqResult = WebUtils.DoAppCheckUp(param, token, clientApi, serverUrl, appkey, appsrt);
             
             ResponseModel model = JsonConvert.DeserializeObject<ResponseModel>(reqResult);
             if (model != null && model.app_get_vers_response != null)

@@ -142,7 +142,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
             return result.ToString();
         }
        
-        public static string DoAppChceckUp(IDictionary<string, string> dict, string token, string methodName, string serverUrl, string appKey, string appSecret)
+        public static string DoAppCheckUp(IDictionary<string, string> dict, string token, string methodName, string serverUrl, string appKey, string appSecret)
         {
             IDictionary<string, string> parameters = new Dictionary<string, string>();
 

@@ -164,8 +164,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                         return -1;
                     }
                     string saveFile = string.Format(@"{0}{1}{2}", patchSavePath, patchFileName, ".zip");
-                    bool isdd = DownloadFile(downloadURL, saveFile);
-                    if (isdd)
+                    if (DownloadFile(downloadURL, saveFile))
                     {
                         isSuccess = ExecutePatch(patchFileName, saveFile, "server");
                     }

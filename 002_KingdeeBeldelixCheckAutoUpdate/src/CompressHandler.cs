@@ -22,7 +22,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
             bool isSuccess = false;
             //WinRAR程序路径
             string RarPath = ConfigHandler.RegistryGetValue() + @"WinRAR.exe";
-            String UnZipdir = String.Empty;
+            String arguments = String.Empty;
 
             try
             {
@@ -37,18 +37,18 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                         RarPath = rar.GetValue("").ToString();
                         rar.Close();
                     }
-                    UnZipdir = String.Format(@"x ""{0}"" ""{1}"" -y", TargetFile, fileDir);
+                    arguments = String.Format(@"x ""{0}"" ""{1}"" -y", TargetFile, fileDir);
                 }
                 else
                 {
                     //解压后的文件夹路径(fileDir)+文件名
-                    UnZipdir = String.Format(@"x -t -o-p ""{0}"" ""{1}""", TargetFile, fileDir);
+                    arguments = String.Format(@"x -t -o-p ""{0}"" ""{1}""", TargetFile, fileDir);
                 }
                 //实例化ProcessStartInfo;ProcessStartInfo指定应使用运行的进程的一组值
                 var psi = new ProcessStartInfo();
                 psi.FileName = RarPath;
                 //传入参数
-                psi.Arguments = UnZipdir;
+                psi.Arguments = arguments;
                 ///不显示窗口
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 //获取或设置要启动的进程的初始目录。

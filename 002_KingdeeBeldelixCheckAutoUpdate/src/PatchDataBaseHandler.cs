@@ -21,10 +21,10 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         private static byte[] File2Bytes(string fileName)
         {
             FileStream fileStream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Read);
-            byte[] bb = new byte[fileStream.Length];
-            fileStream.Read(bb, 0, Convert.ToInt32(fileStream.Length));
+            byte[] bytes = new byte[fileStream.Length];
+            fileStream.Read(bytes, 0, Convert.ToInt32(fileStream.Length));
             fileStream.Close();
-            return bb;
+            return bytes;
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// </summary>
         public string GetPatchFileServerConnString(string connString)
         {
-            string PTconnString1 = string.Empty;
+            string patchFileConnString = string.Empty;
 
             // Keys are case-sensitive and not trimmed. A pair with no '=' or with '=' inside its
             // value is dropped, and a repeated key throws ArgumentException.
@@ -215,10 +215,10 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
 
             foreach (var item in dictConns)
             {
-                PTconnString1 += string.Format("{0}={1};", item.Key, item.Value);
+                patchFileConnString += string.Format("{0}={1};", item.Key, item.Value);
             }
 
-            return PTconnString1;
+            return patchFileConnString;
         }
     }
 }

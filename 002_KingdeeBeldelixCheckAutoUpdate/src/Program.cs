@@ -18,7 +18,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
 
         public static int Main(string[] args)
         {
-            bool ret;
+            bool createdNew;
             // Stays -1 when another instance holds the mutex, when there are no arguments, or when
             // an exception is thrown before the check returns.
             int resultFlag = -1;
@@ -26,23 +26,23 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
             {
                 // The mutex is named after the assembly's full name, so only the first running
                 // instance goes on. Others return -1 without starting the updater.
-                System.Threading.Mutex imutex = new System.Threading.Mutex(false, System.Reflection.Assembly.GetExecutingAssembly().FullName, out ret);
+                System.Threading.Mutex mutex = new System.Threading.Mutex(false, System.Reflection.Assembly.GetExecutingAssembly().FullName, out createdNew);
 
-                if (ret)
+                if (createdNew)
                 {
-                    CheckAutoUpdateHandler handle = new CheckAutoUpdateHandler();
+                    CheckAutoUpdateHandler handler = new CheckAutoUpdateHandler();
 
                     Dictionary<string, string> dicExeArg = HelperHandler.GetAppParam(args);
                     if (dicExeArg != null && dicExeArg.Count > 0)
                     {
 
                         string consoleToken = dicExeArg.ContainsKey("c") ? dicExeArg["c"] : string.Empty;
-                        string autoUpdate = dicExeArg.ContainsKey("p") ? dicExeArg["p"] : string.Empty;
+                        string connString = dicExeArg.ContainsKey("p") ? dicExeArg["p"] : string.Empty;
 
                         LogHandler.Log(string.Format("Kingdee.Beldelix.CheckAutoUpdate: {0}", consoleToken));
 
                         // 获取发布文件参数
-                        resultFlag = consoleToken == "server" ? handle.CheckAutoUpdateServer() : handle.CheckAutoUpdateClient(autoUpdate);
+                        resultFlag = consoleToken == "server" ? handler.CheckAutoUpdateServer() : handler.CheckAutoUpdateClient(connString);
 
                         // The check result becomes the exit code whether or not the updater
                         // starts.
@@ -52,9 +52,9 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                         // spaces; the token is not quoted, so it must not.
                         if (!string.IsNullOrEmpty(consoleToken))
                         {
-                            if (!string.IsNullOrEmpty(autoUpdate))
+                            if (!string.IsNullOrEmpty(connString))
                             {
-                                arg = string.Format(@" -c {0} -p ""{1}""", consoleToken, autoUpdate);
+                                arg = string.Format(@" -c {0} -p ""{1}""", consoleToken, connString);
                             }
                             else
                             {
@@ -77,7 +77,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                     }
                 }
                 // Held until here, so the collector does not release the mutex while the check runs.
-                GC.KeepAlive(imutex);
+                GC.KeepAlive(mutex);
             }
             catch (Exception ex)
             {

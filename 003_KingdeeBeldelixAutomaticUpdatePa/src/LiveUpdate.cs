@@ -66,7 +66,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 // The whole install runs on a worker thread so the form keeps painting while
                 // executables and waits block. IsBackground lets Application.Exit end the process
                 // without joining it.
-                Thread thread = new Thread(new ThreadStart(this.callFunc));
+                Thread thread = new Thread(new ThreadStart(this.InstallThread));
                 thread.IsBackground = true;
                 thread.Start();
             }
@@ -460,7 +460,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 this.WriteString("服务器端安装补丁完成!");
             }
         }
-        private void callFunc()
+        private void InstallThread()
         {
             try
             {

@@ -200,8 +200,8 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
 
             #region 炸服
 
-            string[] ProJs = new string[3] { "KdMain", "KDHRServices", "K3MobileService" };
-            CloseProcess(ProJs);
+            string[] processNames = new string[3] { "KdMain", "KDHRServices", "K3MobileService" };
+            CloseProcess(processNames);
 
             #endregion
 
@@ -388,8 +388,8 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                     dt.Rows.Remove(dr);
 
                     //炸掉下载补丁程序
-                    string[] ProZ = new string[1] { "KDdataUpdate" };
-                    CloseProcess(ProZ);
+                    string[] processNames = new string[1] { "KDdataUpdate" };
+                    CloseProcess(processNames);
                 }
 
                 if (flag && !string.IsNullOrEmpty(this.LatestDownTime))

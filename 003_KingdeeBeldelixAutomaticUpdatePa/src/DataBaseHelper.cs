@@ -10,7 +10,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
     /// Execute method. Failures are logged and turned into -1, an empty string or an empty DataSet
     /// instead of being thrown.
     /// </summary>
-    public class DataBaseHelper : System.IDisposable
+    public class DataBaseHelper : IDisposable
     {
 
         /// <summary>
@@ -332,7 +332,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                     dataadapter.SelectCommand.Parameters.Add(parameter);
             }
             dataadapter.SelectCommand.Parameters.Add(new SqlParameter("ReturnValue",
-                SqlDbType.Int, 5, ParameterDirection.ReturnValue, false, (byte)0, (byte)0, string.Empty,
+                SqlDbType.Int, 5, ParameterDirection.ReturnValue, false, 0, 0, string.Empty,
                 DataRowVersion.Default, null));
             return dataadapter;
         }
@@ -354,7 +354,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                     dataadapter.SelectCommand.Parameters.Add(parameter);
             }
             dataadapter.SelectCommand.Parameters.Add(new SqlParameter("ReturnValue",
-                SqlDbType.Int, 5, ParameterDirection.ReturnValue, false, (byte)0, (byte)0, string.Empty,
+                SqlDbType.Int, 5, ParameterDirection.ReturnValue, false, 0, 0, string.Empty,
                 DataRowVersion.Default, null));
             return dataadapter;
         }
@@ -378,7 +378,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             // ExecuteCommand reads this back by the exact name "ReturnValue"; it is added to text
             // commands as well as procedures.
             cmd.Parameters.Add(new SqlParameter("ReturnValue",
-                SqlDbType.Int, 5, ParameterDirection.ReturnValue, false, (byte)0, (byte)0, string.Empty,
+                SqlDbType.Int, 5, ParameterDirection.ReturnValue, false, 0, 0, string.Empty,
                 DataRowVersion.Default, null));
             return cmd;
         }
@@ -401,7 +401,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             }
             // ExecuteProc reads this back by the exact name "ReturnValue".
             cmd.Parameters.Add(new SqlParameter("ReturnValue",
-                SqlDbType.Int, 5, ParameterDirection.ReturnValue, false, (byte)0, (byte)0, string.Empty,
+                SqlDbType.Int, 5, ParameterDirection.ReturnValue, false, 0, 0, string.Empty,
                 DataRowVersion.Default, null));
             return cmd;
         }

@@ -186,7 +186,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         }
         private void GetResourceFile(string resourceName, string resourcePath)
         {
-            Assembly assembly = base.GetType().Assembly;
+            Assembly assembly = GetType().Assembly;
             // Creates the target folder and removes any old copy, so the embedded bytes always
             // replace what is on disk.
             if (!Directory.GetParent(resourcePath).Exists)
@@ -213,7 +213,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         {
             try
             {
-                Assembly assembly = base.GetType().Assembly;
+                Assembly assembly = GetType().Assembly;
                 // Each key lookup opens a fresh resource stream, so no lookup depends on where a
                 // previous one left the position.
                 Stream stream = assembly.GetManifestResourceStream("AutoUpdateConfig.xml");
@@ -371,7 +371,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 {
                     while (!reader.EndOfStream)
                     {
-                        string line = reader.ReadLine().ToString();
+                        string line = reader.ReadLine();
                         if (line.IndexOf("End installation") >= 0)
                         {
                             int start = line.IndexOf("PT", line.IndexOf("End installation"));
@@ -386,7 +386,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                                     string installedExe = Path.Combine(Helper.GetPatchsPath, Path.Combine(installed, installed + ".exe"));
                                     // Side effect: for every logged patch other than the current
                                     // one, its executable under the patches folder is deleted.
-                                    if ((this.patchName != installed) && File.Exists(installedExe))
+                                    if (this.patchName != installed && File.Exists(installedExe))
                                     {
                                         File.Delete(installedExe);
                                     }
@@ -447,10 +447,10 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             // are stripped first.
             long currentServerVerNo = long.Parse(Regex.Replace(Path.GetExtension(this.currentServerVer), @"\D", "", RegexOptions.IgnoreCase));
             List<string> accountList = this.GetAccountList();
-            List<string> sqlPatchs = Directory.GetDirectories(path).ToList<string>();
+            List<string> sqlPatchs = Directory.GetDirectories(path).ToList();
             // Folders are applied in string order, so names of equal width keep numeric order.
             sqlPatchs.Sort();
-            if ((accountList != null) && (accountList.Count > 0))
+            if (accountList != null && accountList.Count > 0)
             {
                 foreach (string account in accountList)
                 {
@@ -467,12 +467,12 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 this.GetKisAdminPWD();
                 this.InstallPatch();
                 this.WriteString("3秒后关闭...");
-                // 0x3e8 is 1000 ms. The three sleeps make the three-second countdown.
-                Thread.Sleep(0x3e8);
+                // The three one-second sleeps make the three-second countdown.
+                Thread.Sleep(1000);
                 this.WriteString("3");
-                Thread.Sleep(0x3e8);
+                Thread.Sleep(1000);
                 this.WriteString("2");
-                Thread.Sleep(0x3e8);
+                Thread.Sleep(1000);
                 this.WriteString("1");
                 Application.Exit();
             }
@@ -526,7 +526,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                         // "a.sql;b.sql;" loses its trailing separator first, so no empty file name
                         // is produced. The files are then sorted and run in name order.
                         string[] array = files.TrimEnd(new char[] { ';' }).Split(new char[] { ';' });
-                        List<string> sqlFiles = array.ToList<string>();
+                        List<string> sqlFiles = array.ToList();
                         sqlFiles.Sort();
                         this.ExecuteSQLcmd(sqlFiles, connString);
                     }
@@ -547,12 +547,12 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             }
             // Only the last dotted segment is kept, so "5.0.12" gives 12. An empty or non-numeric
             // value leaves 0, and then every SQL folder with a number above 0 runs.
-            string lastDigit = Path.GetExtension(versionNo).Replace(".", "");
-            long.TryParse(lastDigit, out result);
+            string lastSegment = Path.GetExtension(versionNo).Replace(".", "");
+            long.TryParse(lastSegment, out result);
             return result;
         }
-		
-		protected override void Dispose(bool disposing)
+
+        protected override void Dispose(bool disposing)
         {
             if (disposing && (this.components != null))
             {
@@ -566,7 +566,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             {
                 // Fields are taken by position, so the string must hold User ID, Password, Data
                 // Source and Initial Catalog at indexes 1 to 4.
-                List<string> source = connString.Split(new char[] { ';' }).ToList<string>();
+                List<string> source = connString.Split(new char[] { ';' }).ToList();
                 string userId = source[1].Replace("User ID=", "");
                 string password = source[2].Replace("Password=", "");
                 string server = source[3].Replace("Data Source=", "");
@@ -574,9 +574,9 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 foreach (string sqlFile in sqlFiles)
                 {
                     // The logged format skips index {1}, so the password never reaches the log. It
-                    // stays in the array so the other indexes line up.
-                    this.WriteString(string.Format("sqlcmd -U {0} -P **** -S {2} -d {3} -i \"{4}\"", new object[] { userId, password, server, database, sqlFile }));
-                    ProcessStartInfo info = new ProcessStartInfo("sqlcmd", string.Format(" -U {0} -P {1} -S {2} -d {3} -i {4}", new object[] { QuoteArgument(userId), QuoteArgument(password), QuoteArgument(server), QuoteArgument(database), QuoteArgument(sqlFile) }));
+                    // stays in the arguments so the other indexes line up.
+                    this.WriteString(string.Format("sqlcmd -U {0} -P **** -S {2} -d {3} -i \"{4}\"", userId, password, server, database, sqlFile));
+                    ProcessStartInfo info = new ProcessStartInfo("sqlcmd", string.Format(" -U {0} -P {1} -S {2} -d {3} -i {4}", QuoteArgument(userId), QuoteArgument(password), QuoteArgument(server), QuoteArgument(database), QuoteArgument(sqlFile)));
                     info.UseShellExecute = false;
                     info.CreateNoWindow = true;
                     info.WindowStyle = ProcessWindowStyle.Hidden;
@@ -616,24 +616,24 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         {
             if (File.Exists(Path.Combine(Helper.GetInstallPath + @"KDSYSTEM\KDCOM\DBFILE", "DBConfig.kis")))
             {
-                StringBuilder retVal = new StringBuilder(0xff);
+                StringBuilder retVal = new StringBuilder(255);
                 // Reads Pwd from the ServerInfo section and decrypts it through the registered COM
                 // object. KisAdminPwd stays empty when the file is absent.
-                GetPrivateProfileString("ServerInfo", "Pwd", "", retVal, 0x400, Path.Combine(Helper.GetInstallPath + @"KDSYSTEM\KDCOM\DBFILE", "DBConfig.kis"));
-				Type type = Type.GetTypeFromProgID("KISOnlineUpdateLib.clsOnlineUpdate");
-				Object obj = Activator.CreateInstance(type);
-				Object result = type.InvokeMember("CRDecryptData", BindingFlags.InvokeMethod, null, obj, new Object[] { retVal.ToString() });
-				KisAdminPwd = result.ToString();
+                GetPrivateProfileString("ServerInfo", "Pwd", "", retVal, 1024, Path.Combine(Helper.GetInstallPath + @"KDSYSTEM\KDCOM\DBFILE", "DBConfig.kis"));
+                Type type = Type.GetTypeFromProgID("KISOnlineUpdateLib.clsOnlineUpdate");
+                Object obj = Activator.CreateInstance(type);
+                Object result = type.InvokeMember("CRDecryptData", BindingFlags.InvokeMethod, null, obj, new Object[] { retVal.ToString() });
+                KisAdminPwd = result.ToString();
             }
         }
         public List<string> GetAccountList()
         {
             string cmdText = "SELECT FConnectString FROM t_ad_kdAccount_gl";
             List<string> list = new List<string>();
-            using (DataBaseHelper helper = new DataBaseHelper("Data Source=.;Initial Catalog=AcctCtl_KEE;Integrated Security=True", this))
+            using (DataBaseHelper helper = new DataBaseHelper(connString, this))
             {
                 DataSet set = helper.ExecuteCommandReturn(cmdText, null, "AccountDS");
-                if (((set != null) && (set.Tables.Count > 0)) && ((set.Tables["AccountDS"] != null) && (set.Tables["AccountDS"].Rows.Count > 0)))
+                if (set != null && set.Tables.Count > 0 && set.Tables["AccountDS"] != null && set.Tables["AccountDS"].Rows.Count > 0)
                 {
                     foreach (DataRow row in set.Tables["AccountDS"].Rows)
                     {
@@ -729,13 +729,13 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                     currentPatch = path.Substring(path.LastIndexOf(@"\") + 1, path.Length - path.LastIndexOf(@"\") - 1).Trim();
                     while (!reader.EndOfStream)
                     {
-                        line = reader.ReadLine().ToString();
+                        line = reader.ReadLine();
                         position = line.IndexOf("前置补丁");
                         // "PT" must appear after the first character. The five skipped characters
                         // are the four-character marker plus one separator.
-                        if ((position >= 0) && (line.IndexOf("PT") > 0))
+                        if (position >= 0 && line.IndexOf("PT") > 0)
                         {
-                            length = (line.Length - position) - 5;
+                            length = line.Length - position - 5;
                             prePatch = line.Substring(position + 5, length).Trim();
                             if (prePatch.CompareTo(currentPatch) != 0)
                             {

@@ -49,7 +49,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
                 psi.FileName = RarPath;
                 //传入参数
                 psi.Arguments = arguments;
-                ///不显示窗口
+                //不显示窗口
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 //获取或设置要启动的进程的初始目录。
                 psi.WorkingDirectory = Path.GetDirectoryName(TargetFile);

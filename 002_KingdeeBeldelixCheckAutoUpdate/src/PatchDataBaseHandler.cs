@@ -174,7 +174,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
 
                 FileStream fsWrite = new FileStream(pathfile, FileMode.Create, FileAccess.Write);
                 BinaryWriter bwWrite = new BinaryWriter(fsWrite);
-                bwWrite.Write(buff, 0, (int)buff.Length);
+                bwWrite.Write(buff, 0, buff.Length);
                 bwWrite.Close();
                 fsWrite.Close();
 

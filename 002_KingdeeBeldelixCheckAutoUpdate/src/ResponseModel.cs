@@ -56,7 +56,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         public bool IsError { get { return !(string.IsNullOrEmpty(msg) || string.IsNullOrEmpty(msg)); } }
     }
 
-    #region FeedReader Response Model
+    #region Version Response Model
 
     [Serializable]
     public class AppGetVersResponse : KisResponse
@@ -99,7 +99,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
     }
     #endregion
 
-    #region FeedReaders Response Model
+    #region Version List Model
 
     /// <summary>
     /// Wraps the version list. It stays null when the reply has no list.

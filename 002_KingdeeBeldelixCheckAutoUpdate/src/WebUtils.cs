@@ -52,7 +52,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
 
         public static HttpWebRequest GetWebRequest(string url, string method)
         {
-            /// 安全sass设计改造，iis证书为https 类型
+            // 安全sass设计改造，iis证书为https 类型
             HttpWebRequest req = null;
             // Matches "https" anywhere in the URL, not only in the scheme.
             if (url.Contains("https"))

@@ -1,4 +1,3 @@
-using Kingdee.Beldelix.AutomaticUpdate.Package;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -67,8 +66,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         /// <returns>返回Key对应的配置值</returns>
         public static string ConfigGetValue(string appKey, object xmlPath)
         {
-            XmlDocument doc = null;
-            doc = new XmlDocument();
+            XmlDocument doc = new XmlDocument();
             // A null resolver keeps Load from fetching external DTDs or entities.
             doc.XmlResolver = null;
             // Accepts a file path or an open stream; any other argument type returns an empty
@@ -90,7 +88,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             // A missing key yields an empty string, as does an add element without a value
             // attribute.
             if (element != null)
-                return element.GetAttribute("value"); ;
+                return element.GetAttribute("value");
             return "";
         }
 
@@ -132,11 +130,10 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             {
                 // WinRAR.exe is taken from the install directory, not from PATH.
                 string UnRarPath = GetInstallPath + "WinRAR.exe";
-                string arguments = String.Empty;
                 Directory.CreateDirectory(fileDir);
                 // WinRAR switches: x extracts with full paths, -o+ overwrites existing files
                 // without asking. Example: x -o+ "D:\p\a.rar" "D:\p\out".
-                arguments = string.Format("x -o+ \"{0}\" \"{1}\"", TargetFile, fileDir);
+                string arguments = string.Format("x -o+ \"{0}\" \"{1}\"", TargetFile, fileDir);
 
                 ProcessStartInfo startinfo = new ProcessStartInfo
                 {
@@ -169,8 +166,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         {
             // One snapshot of all processes; names are matched without the .exe extension and
             // ignoring case, and the first match returns true.
-            System.Diagnostics.Process[] pro;
-            pro = System.Diagnostics.Process.GetProcesses();
+            System.Diagnostics.Process[] pro = System.Diagnostics.Process.GetProcesses();
             foreach (string proName in proNameArray)
             {
                 foreach (System.Diagnostics.Process pr in pro)
@@ -209,7 +205,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                         }
                     }
                 }
-            };
+            }
             // Grace period for a clean exit; processes without a main window ignore the close
             // request and are killed in the second pass.
             System.Threading.Thread.Sleep(5000);
@@ -232,7 +228,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                         }
                     }
                 }
-            };
+            }
         }
 
         /// <summary>
@@ -255,7 +251,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                 for (int i = 0; i < fileinfo.Length; i++)
                 {
                     tempfileinfo = fileinfo[i];
-                    strtemp = strtemp + tempfileinfo.FullName.ToString() + ";";
+                    strtemp = strtemp + tempfileinfo.FullName + ";";
                 }
 
                 DirectoryInfo[] subdirectory = directory.GetDirectories();
@@ -335,7 +331,6 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
             // The batch file receives the full regsvr32 path as %1 and the quoted install path as
             // %2, for example C:\Windows\system32\regsvr32.exe "D:\K3\".
             string StrRegServerFullPath = GetRegsvr32Path;
-            StrRegServerFullPath = GetRegsvr32Path;
             string strInstallFullPath = GetInstallPath;
             string arguments = string.Format("{0} \"{1}\"", StrRegServerFullPath, strInstallFullPath);
             ProcessStartInfo startinfo = new ProcessStartInfo();
@@ -404,8 +399,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                     {
                         // While KDdataUpdate runs, the finish button is left alone and checked
                         // again every 10 seconds.
-                        bool IsProcess = Helper.GetUpgradeEXE("KDdataUpdate");
-                        if (IsProcess)
+                        if (Helper.GetUpgradeEXE("KDdataUpdate"))
                         {
                             System.Threading.Thread.Sleep(10000);
                         }
@@ -425,7 +419,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
                     {
                         if (pro.HasExited) //判断窗体是否存在
                         {
-                            break; ;
+                            break;
                         }
                         hWnd_main = GetTopWindow(IntPtr.Zero);
                         System.Threading.Thread.Sleep(2000);
@@ -443,8 +437,7 @@ namespace Kingdee.Beldelix.AutomaticUpdate.Package
         /// <returns></returns>
         public static bool GetUpgradeEXE(string strProName)
         {
-            Process[] pro;
-            pro = Process.GetProcesses();
+            Process[] pro = Process.GetProcesses();
             foreach (Process pr in pro)
             {
                 // Exact, case-sensitive name match, unlike CheckExistProcess.

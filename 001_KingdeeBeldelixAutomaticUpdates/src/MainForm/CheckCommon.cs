@@ -19,7 +19,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         string currentDBVer = string.Empty;
         string currentClientVer = string.Empty;
         string currentServerVer = string.Empty;
-				string ServicePack = string.Empty;
+        string ServicePack = string.Empty;
         DataSet patchFileDS;
         public int ReturnFlag { get; set; }
 
@@ -52,7 +52,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         {
             return currentServerVer;
         }
-				public string getServicePack()
+        public string getServicePack()
         {
             return ServicePack;
         }
@@ -70,7 +70,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         {
             currentClientVer = GetConfigClientVersion();
             currentServerVer = GetConfigServerVersion();
-						ServicePack = currentServicePack();
+            ServicePack = currentServicePack();
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
             connString = myDictionary.ContainsKey("p") ? myDictionary["p"] : string.Empty;
             currentClientVer = GetConfigClientVersion();
             currentServerVer = GetConfigServerVersion();
-						ServicePack = currentServicePack();
+            ServicePack = currentServicePack();
         }
 
         /// <summary>

@@ -299,9 +299,9 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                             for (int i = 0; i < SPrePatch.Length; i++)
                             {
                                 //判断是否已安装，如果没安装insert到list里面去
-                                if (HistoryPTList.Find(o => o.Equals(SPrePatch[i].ToString())) == null)
+                                if (HistoryPTList.Find(o => o.Equals(SPrePatch[i])) == null)
                                 {
-                                    sPatchName = sPatchName + "," + SPrePatch[i].ToString();
+                                    sPatchName = sPatchName + "," + SPrePatch[i];
                                 }
                             }
                             if (sPatchName.Trim() != "")
@@ -443,7 +443,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                     currName = path.Substring(path.LastIndexOf("\\") + 1, path.Length - path.LastIndexOf("\\") - 1).Trim();
                     while (!reader.EndOfStream)
                     {
-                        strRow = reader.ReadLine().ToString();
+                        strRow = reader.ReadLine();
                         index = strRow.IndexOf("前置补丁");
                         if (index >= 0 && strRow.IndexOf("PT") > 0)
                         {
@@ -481,7 +481,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                     string sPT = string.Empty;
                     while (!reader.EndOfStream)
                     {
-                        strRow = reader.ReadLine().ToString();
+                        strRow = reader.ReadLine();
                         if (strRow.IndexOf("End installation") >= 0)
                         {
                             if (!bGetLastRow || (bGetLastRow && reader.EndOfStream))
@@ -522,7 +522,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         private static bool UnCompressZip(string TargetFile, string fileDir)
         {
             bool flag = false;
-            string RARPath = ConfigHandler.RegistryGetValue() + @"WinRAR.exe"; ;		//获取注册表中WinRAR_EXE的路径值
+            string RARPath = ConfigHandler.RegistryGetValue() + @"WinRAR.exe";		//获取注册表中WinRAR_EXE的路径值
             string strArguments = string.Empty;
 
             try

@@ -71,7 +71,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                     dbCommand.Parameters["@FPatchFile"].Value = fileBytes;
                     dbCommand.Parameters["@FCreateTime"].Value = DateTime.Now.ToString();
                     int i = dbCommand.ExecuteNonQuery();
-                    return i > 0 ? true : false;
+                    return i > 0;
                 }
             }
         }
@@ -126,10 +126,9 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         /// <returns></returns>
         public string GetCurrentTime(string connStr)
         {
-            string sql = string.Empty;
             // Style 20 yields "yyyy-mm-dd hh:mi:ss" taken from the database server's clock, not
             // the local machine.
-            sql = String.Format(@"Select CONVERT(varchar(100), GETDATE(), 20) as Time");
+            string sql = @"Select CONVERT(varchar(100), GETDATE(), 20) as Time";
             using (DataBaseHelper dataBaseHelper = new DataBaseHelper(connStr))
             {
                 // Throws if the query returns no table or no row.

@@ -31,7 +31,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// <summary>
         /// 网络请求协议
         /// </summary>
-        private const string protocal = "json";
+        private const string protocol = "json";
 
         /// <summary>
         /// 网络请求url

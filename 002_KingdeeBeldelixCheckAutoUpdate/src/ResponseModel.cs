@@ -53,7 +53,7 @@ namespace Kingdee.Beldelix.CheckAutoUpdate
         /// <summary>
         /// True whenever msg is non-empty. code and sub_code are not consulted.
         /// </summary>
-        public bool IsError { get { return !(string.IsNullOrEmpty(msg) || string.IsNullOrEmpty(msg)); } }
+        public bool IsError { get { return !string.IsNullOrEmpty(msg); } }
     }
 
     #region Version Response Model

@@ -11,7 +11,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         private const string serverApi = "kingdee.app.getvers";
         private const string clientApi = "kingdee.app.getclientvers";
 
-        private const string protocal = "json";
+        private const string protocol = "json";
         private static string serverUrl = string.Empty;
         public GetUpdateList()
         {

@@ -61,7 +61,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.Utility
         {
             get
             {
-                return !string.IsNullOrEmpty(msg) || !string.IsNullOrEmpty(msg);
+                return !string.IsNullOrEmpty(msg);
             }
         }
     }

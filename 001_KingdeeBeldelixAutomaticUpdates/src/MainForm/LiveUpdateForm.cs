@@ -464,7 +464,7 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
         /// 读取补丁安装时KDPatchHistory.log文件中的PT编号
         /// </summary>
         /// <returns></returns>
-        private List<string> GetPatchHistoryList(bool bGetLastRow = false)
+        private List<string> GetPatchHistoryList()
         {
             string filename = string.Empty;
             List<string> lstPatchNo = new List<string>();
@@ -484,24 +484,21 @@ namespace Kingdee.Beldelix.AutomaticUpdates.MainForm
                         strRow = reader.ReadLine();
                         if (strRow.IndexOf("End installation") >= 0)
                         {
-                            if (!bGetLastRow || (bGetLastRow && reader.EndOfStream))
+                            index = strRow.IndexOf("PT", strRow.IndexOf("End installation"));
+                            if (index >= 0)
                             {
-                                index = strRow.IndexOf("PT", strRow.IndexOf("End installation"));
-                                if (index >= 0)
+                                numLen = strRow.Length - index;
+                                sPT = strRow.Substring(index, numLen).Trim();
+                                string strExists = lstPatchNo.Find(o => o.Equals(sPT));
+                                if (strExists == "" || strExists == null)
                                 {
-                                    numLen = strRow.Length - index;
-                                    sPT = strRow.Substring(index, numLen).Trim();
-                                    string strExists = lstPatchNo.Find(o => o.Equals(sPT));
-                                    if (strExists == "" || strExists == null)
+                                    lstPatchNo.Add(sPT);
+                                    if (fileName != sPT && File.Exists(Path.Combine(downloadPath, Path.Combine(sPT, sPT + ".exe"))))
                                     {
-                                        lstPatchNo.Add(sPT);
-                                        if (fileName != sPT && File.Exists(Path.Combine(downloadPath, Path.Combine(sPT, sPT + ".exe"))))
-                                        {
-                                            File.Delete(Path.Combine(downloadPath, Path.Combine(sPT, sPT + ".exe")));
-                                        }
+                                        File.Delete(Path.Combine(downloadPath, Path.Combine(sPT, sPT + ".exe")));
                                     }
-
                                 }
+
                             }
 
                         }
